@@ -9,7 +9,8 @@ namespace DalmeNo
   {
     Warning = 0,
     Info = 1,
-    Debug = 2
+    Debug = 2,
+    Verbose = 3
   }
 
   public class Log

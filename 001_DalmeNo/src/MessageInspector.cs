@@ -55,7 +55,7 @@ namespace DalmeNo
             {
                 //example: "Wed, 24 Nov 2010 20:34:35 GMT"
                 //could also be like 'Sun, 06-Nov-94 08:49:37 GMT' or 'Sunday, 06-Nov-94 08:49:37 GMT' or 'Sun Nov  6 08:49:37 1994'
-                string[] split = dateHeaderValue.Split(' ');
+                string[] split = dateHeaderValue.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 // Ticks 0 equals DateTime.MinValue.Ticks, so callers see the same sentinel on
                 // format failures and on exceptions.
                 parsedDate = new DateTime(0, DateTimeKind.Utc);
