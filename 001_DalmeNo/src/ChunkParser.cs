@@ -24,9 +24,7 @@ namespace DalmeNo
         public bool AddData(byte[] data, int dataLength)
         {
             Log.InfoFormat("ChunkParser", "Received {0} bytes", dataLength);
-            // Bytes go through UTF-8 text and back, so chunk lengths, which count bytes, match
-            // only while the body is single-byte text.
-            string currentData = System.Text.UTF8Encoding.UTF8.GetString(data, 0, dataLength);
+            string currentData = Encoding.GetEncoding("ISO-8859-1").GetString(data, 0, dataLength);
             string dataToParse = _unprocessedData + currentData;
             int currentIndex = 0;
             int lastCorrectParse = 0;
@@ -69,9 +67,9 @@ namespace DalmeNo
                         currentIndex = index + 2;
                         break;
                     }
-                    else if (index + 2 + chunkLen > dataToParse.Length)
+                    else if (index + 2 + chunkLen + 2 > dataToParse.Length)
                     {
-                        //not full chunk, end of loop
+                        //not full chunk with its closing CRLF, end of loop
                         break;
                     }
                     Log.DebugFormat("ChunkParser", "Parse chunk of size {0}", chunkLen);
@@ -82,7 +80,7 @@ namespace DalmeNo
 
                     // The whole buffered text is encoded again for each chunk, since indexes are
                     // taken in that byte form.
-                    byte[] strData = System.Text.UTF8Encoding.UTF8.GetBytes(dataToParse);
+                    byte[] strData = Encoding.GetEncoding("ISO-8859-1").GetBytes(dataToParse);
                     if (_collectedData == null)
                     {
                         _collectedData = new byte[chunkLen];

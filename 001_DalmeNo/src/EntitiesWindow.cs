@@ -627,7 +627,7 @@ namespace DalmeNo
                             }
                             else
                             {                                
-                                entries.Add(variantStoreName);
+                                entries.Add(Path.GetFullPath(variantStoreName));
                             }
                         }
 
@@ -680,7 +680,7 @@ namespace DalmeNo
                 }
                 else
                 {
-                    entries.Add(storeName);
+                    entries.Add(Path.GetFullPath(storeName));
                 }
             }
 

@@ -171,7 +171,7 @@ namespace DalmeNo
             _Key = source._Key;
             _Size = source._Size;
             _LastFetched = source._LastFetched;
-            _Headers = source._Headers;
+            _Headers = new Dictionary<string, string>(source._Headers, StringComparer.OrdinalIgnoreCase);
             _LastModified = source._LastModified;
             _Expires = source._Expires;
             _Data = source._Data;

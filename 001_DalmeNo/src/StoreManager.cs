@@ -27,10 +27,12 @@ namespace DalmeNo
 
         /// <summary>
         /// Handlers are attached before the saving thread starts; the thread's loop depends on
-        /// _initialized already being true when it starts.
+        /// _initialized already being true when it starts. A running store is left as it is.
         /// </summary>
         public void Initialize()
         {
+            if (_initialized)
+                return;
             _loadedEntries.Initialize();
             _loadedEntries.ResourceAdding += ResourceAdding;
             _loadedEntries.ResourceDeleted += ResourceDeleted;
