@@ -28,6 +28,7 @@ namespace DalmeNo.Tests
         [Theory]
         [InlineData("Sun, 06 Nov 1994 08:49:37 GMT")]
         [InlineData("Sunday, 06-Nov-1994 08:49:37 GMT")]
+        [InlineData("Sunday, 06-Nov-94 08:49:37 GMT")]
         [InlineData("Sun Nov  6 08:49:37 1994")]
         public void C13_parses_the_three_http_date_forms(string value)
         {

@@ -98,6 +98,8 @@ namespace DalmeNo
                     if (month == -1) return false;
                     month++;
                     int year = int.Parse(dateElements[2]);
+                    //a two-digit year is the one no more than 50 years ahead (RFC 2616 19.3)
+                    if (dateElements[2].Length == 2) year += (DateTime.UtcNow.Year + 50 - year) / 100 * 100;
 
                     string[] timeElements = split[2].Split(':');
                     if (timeElements.Length != 3) return false;
