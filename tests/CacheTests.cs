@@ -50,12 +50,8 @@ namespace DalmeNo.Tests
 
         static RequestCachability Request(string method = "GET", params string[] lines)
         {
-            Dictionary<string, string> headers = new Dictionary<string, string> { { "Host", "example.test" } };
-            foreach (string line in lines)
-            {
-                int colon = line.IndexOf(": ");
-                headers[line.Substring(0, colon)] = line.Substring(colon + 2);
-            }
+            Dictionary<string, string> headers = MessageInspectorTests.Headers(lines);
+            headers.Add("Host", "example.test");
             return MessageInspector.GetRequestCachability(method, headers, headers["Host"]);
         }
 

@@ -9,7 +9,7 @@ namespace DalmeNo.Tests
     {
         static readonly DateTime Sunday = new DateTime(1994, 11, 6, 8, 49, 37, DateTimeKind.Utc);
 
-        static Dictionary<string, string> Headers(params string[] lines)
+        internal static Dictionary<string, string> Headers(params string[] lines)
         {
             Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string line in lines)
