@@ -216,6 +216,20 @@ namespace DalmeNo.Tests
             Assert.DoesNotContain("Connection: close", served);
             Assert.Contains("Content-Length: 11\r\n", served);
             Assert.EndsWith("\r\n\r\nuntil close", served);
+
+            Store("http://example.test/length-close", Get(), Fresh("hello world", "Connection: close"), 7);
+            Cache.ProcessSocketClose(_dialog, "http://example.test/length-close", Get(), false);
+            Assert.EndsWith("\r\n\r\nhello world", Served("http://example.test/length-close"));
+
+            Store("http://example.test/extension", Get(), Bytes.GetBytes(chunked.Replace("5\r\nhello", "5;name=value\r\nhello")));
+            Assert.EndsWith("\r\n\r\nhello world", Served("http://example.test/extension"));
+
+            string temp = Path.Combine(_store, "!!!temp");
+            Directory.CreateDirectory(temp);
+            File.WriteAllText(Path.Combine(temp, string.Format("tmp{0:0000}.tmp", typeof(Helper).GetField("TempCount", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))), new string('!', 50000));
+            string body = new string('b', 40000);
+            Store("http://example.test/large", Get(), Fresh(body), 4096);
+            Assert.EndsWith("\r\n\r\n" + body, Served("http://example.test/large"));
         }
 
         [Fact]
@@ -287,6 +301,17 @@ namespace DalmeNo.Tests
             Assert.True(forward);
             Assert.Null(response);
             Assert.EndsWith("\r\n\r\nnew!", Served("http://example.test/b"));
+
+            Store("http://example.test/c", Get(), Stale("old"));
+            byte[] withLength = Bytes.GetBytes("HTTP/1.0 304 Not Modified\r\nDate: " + MessageInspector.HttpDateToString(DateTime.Now) + "\r\nContent-Length: 3\r\n\r\n");
+            Cache.ProcessRequestedData(++_dialog, "http://example.test/c", withLength, withLength.Length, Get(), out forward, out response, out done);
+            Assert.True(done);
+            Assert.EndsWith("\r\n\r\nold", Served("http://example.test/c"));
+
+            Store("http://example.test/age", Get(), Fresh("hello", "Age: bad"));
+            RequestCachability later = Get();
+            Thread.Sleep(1100);
+            Retrieve("http://example.test/age", later, RetrieveResult.RequestForServer);
         }
 
         [Fact]
@@ -296,15 +321,19 @@ namespace DalmeNo.Tests
             Retrieve(Key, Get("Pragma: no-cache"), RetrieveResult.ResourceNotFound);
             Retrieve(Key, Request("POST"), RetrieveResult.ResourceNotFound);
             Assert.StartsWith("GET " + Key, Retrieve(Key, Get("Cache-Control: no-cache"), RetrieveResult.RequestForServer));
+            Assert.StartsWith("GET " + Key, Retrieve(Key, Get("Cache-Control: max-age=0"), RetrieveResult.RequestForServer));
+            Assert.StartsWith("GET " + Key, Retrieve(Key, Get("Cache-Control: min-fresh=7200"), RetrieveResult.RequestForServer));
             Assert.StartsWith("HTTP/1.1 504 ", Served("http://example.test/none", "Cache-Control: only-if-cached"));
 
             Store("http://example.test/stale", Get(), Stale("old"));
             Assert.EndsWith("\r\n\r\nold", Served("http://example.test/stale", "Cache-Control: max-stale"));
 
-            Configure(_store, 1024, false, new List<string> { "*.example.test", "http://other.test/private/*" });
+            Configure(_store, 1024, false, new List<string> { "*.example.test", "http://other.test/private/*", "http://third.test/v[0-9]/*" });
             Retrieve(Key, MessageInspector.GetRequestCachability("GET", new Dictionary<string, string>(), "www.example.test"), RetrieveResult.ResourceNotFound);
             Dictionary<string, string> byUrl = new Dictionary<string, string> { { "URL", "http://other.test/private/a" } };
             Retrieve(Key, MessageInspector.GetRequestCachability("GET", byUrl, "other.test"), RetrieveResult.ResourceNotFound);
+            byUrl["URL"] = "http://third.test/v2/a";
+            Retrieve(Key, MessageInspector.GetRequestCachability("GET", byUrl, "third.test"), RetrieveResult.ResourceNotFound);
             Assert.EndsWith("hello", Served());
         }
 
@@ -334,6 +363,20 @@ namespace DalmeNo.Tests
             Retrieve("http://example.test/2", Get(), RetrieveResult.ResourceNotFound);
             Served("http://example.test/1");
             Served("http://example.test/3");
+
+            CacheSocket.ClearCache();
+            Configure(_store, 6, false, null);
+            foreach (string name in new[] { "a", "b", "c", "d" })
+                Store("http://example.test/" + name, Get(), Fresh(body));
+            foreach (string name in new[] { "a", "d", "b" })
+            {
+                Thread.Sleep(20);
+                Served("http://example.test/" + name);
+            }
+            Store("http://example.test/e", Get(), Fresh(body));
+            Retrieve("http://example.test/c", Get(), RetrieveResult.ResourceNotFound);
+            foreach (string name in new[] { "a", "b", "d", "e" })
+                Served("http://example.test/" + name);
         }
 
         [Fact]
@@ -351,6 +394,11 @@ namespace DalmeNo.Tests
             Assert.False(File.Exists(stray));
             Assert.EndsWith("\r\n\r\nhello", Served());
             Assert.EndsWith("\r\n\r\ngz", Served("http://example.test/v", "Accept-Encoding: gzip"));
+
+            Store("http://example.test/v", Get("Accept-Encoding: gzip"), Fresh("gzip2", "Vary: Accept-Encoding"));
+            CacheSocket.CloseSocket();
+            Configure(_store, 1024, false, null);
+            Assert.Contains("\r\nContent-Length: 5\r\n", Served("http://example.test/v", "Accept-Encoding: gzip"));
         }
 
         [Fact]

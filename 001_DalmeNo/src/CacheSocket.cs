@@ -313,12 +313,14 @@ namespace DalmeNo
         /// </summary>
         public void EndProcess(int dialogId)
         {
-            // The key is checked before the lock is taken. The lookup inside relies on the entry
-            // still being present.
+            // The key is checked again inside the lock, since another thread may have removed the
+            // dialog in between.
             if (_workingBench.ContainsKey(dialogId))
             {
                 lock (_workingBench)
                 {
+                    if (!_workingBench.ContainsKey(dialogId))
+                        return;
                     Log.InfoFormat(FUNCTIONAL_AREA, "{0} Process ended.", dialogId);
 
                     ResourceCreator creator = _workingBench[dialogId];
@@ -537,9 +539,9 @@ namespace DalmeNo
             Log.UninitializeLogger();
         }
         /// <summary>
-        /// Applies the request's Cache-Control directives. Returns true only when it has settled
-        /// the outcome, with processResult and transmittor set. False means the caller continues
-        /// its own checks.
+        /// Applies the request's Cache-Control directives. Returns true when it has settled the
+        /// outcome, with processResult and transmittor set. False means the caller continues its
+        /// own checks.
         /// </summary>
         private bool TryProcessRequestConstraints(EntityBase resource, RequestCachability reqOptions, int age, int freshness, out RetrieveResult processResult, ref ResponseTransmittor transmittor)
         {
@@ -590,8 +592,8 @@ namespace DalmeNo
                     minFresh = int.MinValue;//if not specified -> no restriction
                 #endregion
                 // All three limits must hold together. Example: age 100 and freshness 300 is
-                // served with the defaults. It is refused with max-age=60 because 100 is not below
-                // 60. It is refused with min-fresh=250 because 100+250=350 is not below 300.
+                // served with the defaults. It is revalidated with max-age=60 because 100 is not
+                // below 60, and with min-fresh=250 because 100+250=350 is not below 300.
                 // Default minFresh int.MinValue makes the last test always pass for non-negative
                 // ages.
                 if (age < maxAge && age - freshness < maxStale && age + minFresh < freshness)
@@ -611,6 +613,16 @@ namespace DalmeNo
                     }
 
                 }
+                // Outside those limits the copy is not served: it is revalidated, or fetched when
+                // no conditional request can be built.
+                byte[] checkBytes = new byte[0];
+                int checkLen = 0;
+                if (MessageInspector.BuildConditionalRequest(resource, reqOptions.CacheHeaders, ref checkBytes, ref checkLen))
+                {
+                    transmittor = new ResponseTransmittor(checkBytes, checkLen);
+                    processResult = RetrieveResult.RequestForServer;
+                }
+                return true;
             }
             // accounding to RFC 2616, sect 14.9.3 if there is a request with Pragma: no-cache 
             // then the client MUST revalidate the resource

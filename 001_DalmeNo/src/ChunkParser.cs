@@ -45,9 +45,9 @@ namespace DalmeNo
                     }
                     //parse chunk length
                     string chSLenPart = dataToParse.Substring(currentIndex, index - currentIndex);
-                    // Split on spaces so only the hex size token is parsed; any extension after it
-                    // is ignored.
-                    string[] chunkLenEx = chSLenPart.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    // Split on spaces and semicolons so only the hex size token is parsed; any
+                    // extension after it is ignored.
+                    string[] chunkLenEx = chSLenPart.Split(new char[] { ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
                     if (chunkLenEx.Length == 0)
                     {
                         //not enough data for correct chuk - end of loop

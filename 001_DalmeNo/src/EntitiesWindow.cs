@@ -199,7 +199,7 @@ namespace DalmeNo
 
             Log.InfoFormat("EntriesWindow", "Resource with vary added");
             ReportCacheSize();
-            return false;
+            return true;
         }
 
         public ResourceInfo RetrieveResource(string key)
@@ -428,13 +428,14 @@ namespace DalmeNo
                             {
                                 // not in range but not necessary to be error
                                 info.AddVariant(newVariant);                                
+                                _count++;
                             }
 
                             _totalSize += newVariant != null ? newVariant.Size : 0;
 
                             if (newVariant != null)
                             {
-                                newVariant.SavedInCache = false;
+                                info.SavedInCache = false;
                                 newVariant.HasDataLoaded = true;
                                 newVariant.ReleaseRemoteData();
                             }
@@ -746,7 +747,14 @@ namespace DalmeNo
                     }
                 }
                 // Runs after file deletion so folders emptied by it are removed too.
-                DeleteEmptyDirectory(pathFilter);
+                try
+                {
+                    DeleteEmptyDirectory(pathFilter);
+                }
+                catch (Exception exc)
+                {
+                    Log.DebugFormat("EntriesWindow", "Error while deleting empty folders of cache store. {0}", exc.Message);
+                }
             }
             else
             {
@@ -799,7 +807,7 @@ namespace DalmeNo
             string tmpFileName = Helper.GetTempFileName();
             
             Log.Debug("EntriesWindow", "Temp file created");
-            FileStream stream = File.Open(tmpFileName, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream stream = File.Open(tmpFileName, FileMode.Create, FileAccess.Write);
             // The wrapper deletes the temporary file on dispose if it still exists, which after
             // the move below only happens when writing failed.
             using (FileWrapper tmp = new FileWrapper(stream))

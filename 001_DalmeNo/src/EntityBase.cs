@@ -208,13 +208,14 @@ namespace DalmeNo
                 }
 
                 Log.InfoFormat("EntityBase", "Remote data is loading for resource {0}", Key);
-                FileStream readStream = File.Open(fileName, FileMode.Open, FileAccess.Read);
-                // The cast limits a file to int.MaxValue bytes, and one Read call is relied on to
-                // fill the buffer.
-                int length = (int)readStream.Length;
-                Data = new byte[length];
-                readStream.Read(Data, 0, length);
-                readStream.Close();
+                using (FileStream readStream = File.Open(fileName, FileMode.Open, FileAccess.Read))
+                {
+                    // The cast limits a file to int.MaxValue bytes, and one Read call is relied on
+                    // to fill the buffer.
+                    int length = (int)readStream.Length;
+                    Data = new byte[length];
+                    readStream.Read(Data, 0, length);
+                }
                 HasDataLoaded = true;
             }
             Log.InfoFormat("EntityBase", "Remote data loaded. {0}", Key);
@@ -250,9 +251,10 @@ namespace DalmeNo
                 {
                     string fileName = StoreFileName;
                     Log.InfoFormat("EntityBase", "Remote data is saved for resource {0} under file {1}", Key, fileName);
-                    FileStream writeStream = File.Open(fileName, FileMode.Create, FileAccess.Write);
-                    writeStream.Write(Data, 0, Data.Length);
-                    writeStream.Close();
+                    using (FileStream writeStream = File.Open(fileName, FileMode.Create, FileAccess.Write))
+                    {
+                        writeStream.Write(Data, 0, Data.Length);
+                    }
                     DataModified = false;
                     Log.InfoFormat("EntityBase", "Saved {0} bytes for {1}", Data.Length, Key);
                 }

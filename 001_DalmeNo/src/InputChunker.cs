@@ -18,7 +18,7 @@ namespace DalmeNo
         bool _Terminated;
 
         /// <summary>
-        /// Creates or opens the temp file at once and holds it with FileShare.None, so no other
+        /// Creates or truncates the temp file at once and holds it with FileShare.None, so no other
         /// handle can open it until Terminate closes the stream.
         /// </summary>
         public InputChunker(long expectedSize)
@@ -27,7 +27,7 @@ namespace DalmeNo
             _TempChunkFilePath = Helper.GetTempFileName();
             Log.DebugFormat("InputChunker", "Start write in temp file {0}, the no of bytes {1}", 
                                                     _TempChunkFilePath, _ExpectedInputSize);
-            _WriteStreamer = File.Open(_TempChunkFilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+            _WriteStreamer = File.Open(_TempChunkFilePath, FileMode.Create, FileAccess.Write, FileShare.None);
         }
 
         public bool ReadFinished

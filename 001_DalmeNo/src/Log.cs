@@ -174,8 +174,8 @@ namespace DalmeNo
         lock (lockObj)
         {
           DateTime date = DateTime.Now;
-          // Milliseconds are not zero-padded, so 5 ms prints as ".5".
-          logStream.WriteLine("{0:dd/MM/yyyy} {0:HH:mm:ss}.{4}\t{1,-6}\t{2,-12}\t{3}", date, level.ToString(), ownerId, text, date.Millisecond);
+          // Milliseconds are zero-padded to three digits, so 5 ms prints as ".005".
+          logStream.WriteLine("{0:dd/MM/yyyy} {0:HH:mm:ss}.{4:000}\t{1,-6}\t{2,-12}\t{3}", date, level.ToString(), ownerId, text, date.Millisecond);
           logStream.Flush();
         }
       }

@@ -371,8 +371,8 @@ namespace DalmeNo
             {
                 if (mapping == true)
                 {
-                    // Every [...] group goes through GetRegexValue, including brackets from the
-                    // original filter. Example: "/a/??/#" becomes "/a/[?2]/[#1]" and then
+                    // Every [...] group goes through GetRegexValue, including character classes
+                    // from the original filter. Example: "/a/??/#" becomes "/a/[?2]/[#1]" and then
                     // "/a/.{2}/\d{1}".
                     if (sourceValue[i] == ']')
                     {
@@ -437,14 +437,14 @@ namespace DalmeNo
         /// '*' because it is used alone, will be transformed into .* (0 or inf chars)
         /// '?' becomes .
         /// '?3' becomes .{3}, etc.
-        /// note: for any special token, for example '', just returns an empty string
+        /// any other content, for example 'a-z_', is a character class and becomes ([a-z_])
+        /// note: an empty token, '', just returns an empty string
         ///</summary>
         /// <param name="intermValue">The value inside the brackets</param>
         /// <returns>the become string</returns>
         protected static string GetRegexValue(string intermValue)
         {
-            // Empty or unknown group content gives an empty string, so the group is dropped from
-            // the regex.
+            // Empty group content gives an empty string, so the group is dropped from the regex.
             if (intermValue.Length > 0)
             {
                 if (intermValue[0] == '*')
@@ -458,6 +458,8 @@ namespace DalmeNo
 
                 if (intermValue[0] == '#')
                     return @"\"+"d" + ((quantifier.Length > 0) ? string.Format("{{{0}}}", quantifier) : string.Empty);
+
+                return string.Format("([{0}])", intermValue);
             }
             return string.Empty;
         }
@@ -645,9 +647,9 @@ namespace DalmeNo
             ref byte[] reqData, ref int dataLength)
         {
             //remove all If-* headers if any, and add the new ones
-            Dictionary<string, string> copyHeader = new Dictionary<string, string>(requestHeaders);
-            // This copy uses the default case-sensitive comparer, so If-* removal and the Host
-            // replacement match only the exact spelling.
+            Dictionary<string, string> copyHeader = new Dictionary<string, string>(requestHeaders, StringComparer.OrdinalIgnoreCase);
+            // The case-insensitive copy means If-* and Host headers in any casing are removed or
+            // replaced, not duplicated.
             List<string> ifHeaders = new List<string>();
             ifHeaders.Add("If-None-Match");
             ifHeaders.Add("If-Modified-Since");
@@ -679,14 +681,15 @@ namespace DalmeNo
         {
             //initial value
             DateTime now = DateTime.Now;
-            // With a Date header, the parsed value replaces IssueDate.
+            // With a Date header that parses, its value replaces IssueDate.
             DateTime dateValue = resource.IssueDate;
-            if (resource.Headers.ContainsKey("Date"))
-                ParseDateFromHttpHeader(resource.Headers["Date"], out dateValue);
+            DateTime headerDate;
+            if (resource.Headers.ContainsKey("Date") && ParseDateFromHttpHeader(resource.Headers["Date"], out headerDate))
+                dateValue = headerDate;
             // -1 stands for "no Age header", so the max below picks the apparent age.
             int age = -1;
-            //apparent_age = max(0, response_time - date_value);
-            int apparent_age = (int)(now - dateValue).TotalSeconds;
+            //apparent_age = max(0, response_time - date_value), at most the maximum int
+            int apparent_age = (int)Math.Min((now - dateValue).TotalSeconds, Int32.MaxValue);
             if (apparent_age < 0)
                 apparent_age = 0;
             if (resource.Headers.ContainsKey("Age") && !int.TryParse(resource.Headers["Age"], out age))
@@ -699,12 +702,13 @@ namespace DalmeNo
             }
             int corrected_received_age = apparent_age > age ? apparent_age : age;
             int response_delay = (int)(resource.ResponseTime - requestTime).TotalSeconds;
-            int corrected_initial_age = corrected_received_age + response_delay;
+            long corrected_initial_age = (long)corrected_received_age + response_delay;
             int resident_time = (int)(now - resource.ResponseTime).TotalSeconds;
             // Example: now - date = 100, Age = 30, response - request = 2, now - response = 90.
-            // Corrected age 100, plus 2, plus 90, gives 192 seconds.
-            int current_age = corrected_initial_age + resident_time;
-            return current_age;
+            // Corrected age 100, plus 2, plus 90, gives 192 seconds. The sum stops at the maximum
+            // int, so a bad Age stays the oldest possible.
+            long current_age = corrected_initial_age + resident_time;
+            return (int)Math.Min(current_age, Int32.MaxValue);
         }
 
         internal static int CalculateFreshness(EntityBase resource)

@@ -218,8 +218,9 @@ namespace DalmeNo
         // Adding data to InputChunker
         if (_inputOrganizer == null)
         {
-          // When Header was already parsed and when _httpDataSize is known (body offset + data Size)
-          if (_headersComplete && _httpDataSize > 0 && !_WaitForSocketClose)
+          // When Header was already parsed and when _httpDataSize is known (body offset + data Size),
+          // from Content-Length even where the socket close is awaited
+          if (_headersComplete && _httpDataSize > 0 && (!_WaitForSocketClose || _headers.ContainsKey("Content-Length")))
           {
             // TryParseHeaders already sized the buffer to headers + Content-Length; this resizes
             // only if that no longer holds.
@@ -241,8 +242,8 @@ namespace DalmeNo
           }
           else
           {
-            // Length unknown yet (headers incomplete or close-delimited), so the buffer grows by
-            // each chunk.
+            // Length unknown yet (headers incomplete, or close-delimited without Content-Length), so
+            // the buffer grows by each chunk.
             Int32 lastDataSize = _httpData.Length;
 
             //HttpDataSize = Len of (Headers + Body)
@@ -329,10 +330,10 @@ namespace DalmeNo
         _httpDataSize = 0;
 
         // Check if message have no body (some status code)
-        if (_firstLine.StartsWith("HTTP/1.1"))
+        if (_firstLine.StartsWith("HTTP/"))
         {
           String[] components = _firstLine.Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-          if (components.Length == 3)
+          if (components.Length >= 2)
           {
             String firstLine = components[1];
             // Throws on a non-numeric status code.

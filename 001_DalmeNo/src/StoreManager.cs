@@ -157,7 +157,9 @@ namespace DalmeNo
             EntityBase tmp;
             long pivot = list[(left + right) / 2].LastFetched.Ticks;
 
-            while (i < j)
+            // The scans go on while the indexes meet, so the element where they meet is compared
+            // with the pivot too.
+            while (i <= j)
             {
                 while (list[i].LastFetched.Ticks < pivot)
                 {
