@@ -60,7 +60,7 @@ namespace DalmeNo.Tests
         [InlineData(200, false, "Date: Sun, 06 Nov 1994 08:49:37 GMT")]
         [InlineData(404, false, "ETag: \"a\"")]
         [InlineData(404, true, "ETag: \"a\"", "Cache-Control: max-age=60")]
-        [InlineData(200, true, "ETag: \"a\"", "Cache-Control: public, no-store")]
+        [InlineData(200, false, "ETag: \"a\"", "Cache-Control: public, no-store")]
         [InlineData(200, false, "ETag: \"a\"", "Cache-Control: no-store")]
         [InlineData(200, false, "ETag: \"a\"", "Cache-Control: private")]
         [InlineData(200, true, "ETag: \"a\"", "Cache-Control: private=\"set-cookie\"")]

@@ -115,7 +115,7 @@ namespace DalmeNo
                     //now there is end of stream from the next run
                     string trailerStr = dataToParse.Substring(currentIndex);
                     // Trailer lines are taken only as "Name: value"; a repeated trailer name
-                    // throws from Dictionary.Add.
+                    // keeps its last value.
                     string[] lines = trailerStr.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (string line in lines)
                     {
@@ -128,7 +128,7 @@ namespace DalmeNo
                             {
                                 _trailers = new Dictionary<string, string>();
                             }
-                            _trailers.Add(headerName, headerValue);
+                            _trailers[headerName] = headerValue;
                         }
                     }
                 }

@@ -484,6 +484,12 @@ namespace DalmeNo
                                 {
                                     _container.Add(loadedRec.Key, loadedRec);
                                 }
+                                else if (loadedRec != null)
+                                {
+                                    // A record without its data file is dropped, and so is its count.
+                                    _count--;
+                                    _totalSize -= loadedRec.Size;
+                                }
                             } while (loadResult);
                         }
 
@@ -526,8 +532,8 @@ namespace DalmeNo
                 info.FetchCount = reader.ReadInt32();
                 info.ParseHeaders(reader.ReadString());
 
-                // Count and size are accumulated while reading, before the caller decides whether
-                // to keep the record.
+                // Count and size are accumulated while reading; the caller takes them back for a
+                // record that it drops.
                 _count++;
                 _totalSize += info.Size;
             }
@@ -640,7 +646,10 @@ namespace DalmeNo
                         {
                             try                            
                             {
-                                info.RemoveVariant(deleteVariant);
+                                lock (_container)
+                                {
+                                    info.RemoveVariant(deleteVariant);
+                                }
                                 deletedCount++;
                                 deletedSize += deleteVariant.Size;
 

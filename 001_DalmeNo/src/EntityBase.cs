@@ -176,6 +176,7 @@ namespace DalmeNo
             _Expires = source._Expires;
             _Data = source._Data;
             _DataModified = source._DataModified;
+            _SavedInCache = source._SavedInCache;
             _HasDataLoaded = source._HasDataLoaded;
             _ResponseTime = source._ResponseTime;
             _IssueDate = source._IssueDate;

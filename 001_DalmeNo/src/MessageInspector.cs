@@ -232,8 +232,8 @@ namespace DalmeNo
             if ( headers.ContainsKey("Cache-Control") )
             {
                 string cacheControl = headers["Cache-Control"].ToLower();
-                // "public" is checked first, so "public, no-store" counts as cacheable.
-                if (cacheControl.Contains("public"))
+                // "public" allows caching unless no-store is given too.
+                if (cacheControl.Contains("public") && !cacheControl.Contains("no-store"))
                     return true;
                 if (cacheControl.Contains("no-store"))
                     return false;
