@@ -93,5 +93,14 @@ public class WpadTests
 
         Log.LogInfo(LogLevel.Info, "after close");
         Assert.DoesNotContain("after close", File.ReadAllText(Path.Combine(folder, "logs.txt")));
+
+        Log.InitializeLoggingPath(folder, "both.log", null);
+        Thread other = new Thread(() => { for (int i = 0; i < 5000; i++) Log.LogInfoID(LogLevel.Info, "ID", "line {0}", i); });
+        other.Start();
+        for (int i = 0; i < 5000; i++)
+            Log.LogInfo(LogLevel.Info, "line {0}", i);
+        other.Join();
+        Log.UnInitializeLogging();
+        Assert.Equal(10000, File.ReadAllLines(Path.Combine(folder, "both.log")).Length);
     }
 }

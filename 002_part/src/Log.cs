@@ -50,9 +50,9 @@ public class Log {
           }
         }
         FileInfo f = new FileInfo(folderPath + "\\" + dataFileName);
-        // Opening an existing file starts at position 0, so new records overwrite old bytes from
-        // the start.
+        // An existing file is written from its end, so new records follow the old ones.
         logData2 = new FileStream(folderPath + "\\" + dataFileName, f.Exists ? FileMode.Open : FileMode.CreateNew);
+        logData2.Seek(0, SeekOrigin.End);
       }
       catch(Exception ex) {
         LogInfo(LogLevel.Error, "ERROR initializing datalog2, {0}, {1}", ex.Message, ex.StackTrace);
@@ -96,7 +96,8 @@ public class Log {
         }
       }
       var bigmsg = string.Format(template, objects);
-      lock (logFile) {
+      // The lock that LogInfo and the rotation take, since they write and replace logFile.
+      lock (logFiles) {
         logFile.WriteLine("{0}\t{1}\t{2}", DateTime.Now.ToString(), id, bigmsg);
         logFile.Flush();
       }
