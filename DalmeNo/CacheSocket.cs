@@ -775,13 +775,13 @@ namespace DalmeNo
 
         }
 
-        internal static byte[] HeadersPartToBytes(EntityBase hopHeadedResource)
+        internal static byte[] HeadersPartToBytes(EntityBase resource)
         {
             // The status line is always 200. The headers come from the resource's raw header text,
             // followed by the blank line that ends them.
             StringBuilder respStr = new StringBuilder("HTTP/1.1 200 OK\r\n");
 
-            respStr.Append(hopHeadedResource.RawHeaders);
+            respStr.Append(resource.RawHeaders);
 
             respStr.Append("\r\n");
 

@@ -518,10 +518,10 @@ namespace DalmeNo
             ResourceInfo info = new ResourceInfo();
             // Record layout: variant count, key, then either the full entry fields (count 0) or
             // nothing more, because variants live in a separate per-key map file.
-            int varyHeaders = reader.ReadInt32();
+            int variantCount = reader.ReadInt32();
             info.Key = reader.ReadString();
 
-            if (varyHeaders == 0)
+            if (variantCount == 0)
             {
                 info.Size = reader.ReadInt64();
                 info.IssueDate = new DateTime(reader.ReadInt64());
@@ -545,7 +545,7 @@ namespace DalmeNo
                 FileStream fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read);
                 using (BinaryReader variantsReader = new BinaryReader(fileStream))
                 {
-                    for (int i = 0; i < varyHeaders; i++)
+                    for (int i = 0; i < variantCount; i++)
                     {
                         VariantInfo variantInfo = new VariantInfo();
 
@@ -713,11 +713,11 @@ namespace DalmeNo
             // http disk resource preparing too old - cleanup
             if (CacheSocket.GetInstance() != null)
             {
-                string pathFilter = CacheSocket.GetInstance().Options.StorePath;
+                string storePath = CacheSocket.GetInstance().Options.StorePath;
                 FileInfo[] files = null;
                 try
                 {                
-                    DirectoryInfo dirInfo = new DirectoryInfo(pathFilter);                
+                    DirectoryInfo dirInfo = new DirectoryInfo(storePath);                
                     files = dirInfo.GetFiles("*", SearchOption.AllDirectories);
                 }
                 catch (Exception exc)
@@ -758,7 +758,7 @@ namespace DalmeNo
                 // Runs after file deletion so folders emptied by it are removed too.
                 try
                 {
-                    DeleteEmptyDirectory(pathFilter);
+                    DeleteEmptyDirectory(storePath);
                 }
                 catch (Exception exc)
                 {

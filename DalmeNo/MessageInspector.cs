@@ -557,9 +557,9 @@ namespace DalmeNo
         {
             // Returns true whenever paramName occurs anywhere as a substring, even if no segment
             // starts with it. The list can then be empty.
-            int secMaxAgePos = headerValue.IndexOf(paramName);
+            int paramPos = headerValue.IndexOf(paramName);
             paramValues = null;
-            if (secMaxAgePos == -1)
+            if (paramPos == -1)
                 return false;
             paramValues = new List<string>();
             // Splitting on spaces means "max-age = 60" yields a bare "max-age" with no value.
@@ -568,14 +568,14 @@ namespace DalmeNo
             {
                 if (segment.StartsWith(paramName))
                 {
-                    string resultInt = string.Empty;
+                    string value = string.Empty;
                     // The value is the text after the first '='; a segment starting with '=' gives
                     // none.
                     int valueStart = segment.IndexOf("=");
                     if (valueStart > 0)
-                        resultInt = segment.Substring(valueStart + 1);
-                    if (string.IsNullOrEmpty(resultInt) == false)
-                        paramValues.Add(resultInt);
+                        value = segment.Substring(valueStart + 1);
+                    if (string.IsNullOrEmpty(value) == false)
+                        paramValues.Add(value);
                 }
             }
             return true;

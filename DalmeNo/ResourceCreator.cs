@@ -452,19 +452,19 @@ namespace DalmeNo
       if (_chunkAssembler != null)
       {
         // A null result leaves the raw chunked body and headers as they are.
-        Byte[] chunkedDadaBody = _chunkAssembler.BuildCompleteData();
-        if (chunkedDadaBody == null)  return;
-        Array.Resize<Byte>(ref _httpData, this._bodyOffset + chunkedDadaBody.Length);
-        Array.Copy(chunkedDadaBody, 0, _httpData, this._bodyOffset, chunkedDadaBody.Length);
+        Byte[] chunkedDataBody = _chunkAssembler.BuildCompleteData();
+        if (chunkedDataBody == null)  return;
+        Array.Resize<Byte>(ref _httpData, this._bodyOffset + chunkedDataBody.Length);
+        Array.Copy(chunkedDataBody, 0, _httpData, this._bodyOffset, chunkedDataBody.Length);
 
-        _httpDataSize = chunkedDadaBody.Length;
+        _httpDataSize = chunkedDataBody.Length;
         _chunkAssembler = null;
 
         _headers.Remove("Transfer-Encoding");
         if (_headers.ContainsKey("Content-Length"))
-          _headers["Content-Length"] = chunkedDadaBody.Length.ToString();
+          _headers["Content-Length"] = chunkedDataBody.Length.ToString();
         else
-          _headers.Add("Content-Length", chunkedDadaBody.Length.ToString());
+          _headers.Add("Content-Length", chunkedDataBody.Length.ToString());
       }
     }
 
