@@ -146,10 +146,7 @@ namespace DalmeNo
 
     private static String GetKeyPath(String key, out UInt32 checksum)
     {
-      String hashedUrl = HashUrl(key, out checksum);
-
-      String realPath = hashedUrl;
-      return realPath;
+      return HashUrl(key, out checksum);
     }
 
     public static String GetResourceLocatorNameForVariant(String key, Dictionary<String, String> variants)
@@ -193,7 +190,7 @@ namespace DalmeNo
     {
 
       String variantFolderForKey = GetVariantFolder(key);
-      String realPath = variantFolderForKey.ToString() + "\\MAP_VARIANTS";
+      String realPath = variantFolderForKey + "\\MAP_VARIANTS";
 
       return realPath;
     }

@@ -414,7 +414,7 @@ namespace DalmeNo
             //'[#]' meaning a number representation, and [?] meaning any possible string
             //inside the brackets, we can also put a quantifier, like for example 
             //[?3] wich means any three chars that are in the range of letters, numbers and some other symbols
-            string sourceValue = (string)source.Clone();
+            string sourceValue = source;
             int pos = sourceValue.IndexOf(targetChar);
             while (pos >= 0)
             {
@@ -457,7 +457,7 @@ namespace DalmeNo
                     return "." + ((quantifier.Length > 0) ? string.Format("{{{0}}}", quantifier) : string.Empty);
 
                 if (intermValue[0] == '#')
-                    return @"\"+"d" + ((quantifier.Length > 0) ? string.Format("{{{0}}}", quantifier) : string.Empty);
+                    return @"\d" + ((quantifier.Length > 0) ? string.Format("{{{0}}}", quantifier) : string.Empty);
 
                 return string.Format("([{0}])", intermValue);
             }
@@ -664,10 +664,7 @@ namespace DalmeNo
             string host;
             Helper.CalculateRelativePath(key, out host);
             sb.AppendFormat("GET {0} HTTP/1.1\r\n", key);
-            if (copyHeader.ContainsKey("Host"))
-                copyHeader["Host"] = host;
-            else
-                copyHeader["Host"] = host;
+            copyHeader["Host"] = host;
             foreach (string k in copyHeader.Keys)
                 sb.AppendFormat("{0}: {1}\r\n", k, copyHeader[k]);
             sb.Append("\r\n");

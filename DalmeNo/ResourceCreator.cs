@@ -335,9 +335,8 @@ namespace DalmeNo
           String[] components = _firstLine.Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
           if (components.Length >= 2)
           {
-            String firstLine = components[1];
             // Throws on a non-numeric status code.
-            Int32 statusCode = Int32.Parse(firstLine);
+            Int32 statusCode = Int32.Parse(components[1]);
             if ((statusCode >= 100 && statusCode < 200) || statusCode == 204 || statusCode == 304)
             {
               _httpDataSize = bodyStart == null ? 0 : bodyStart.Length;
@@ -536,8 +535,6 @@ namespace DalmeNo
     {
       headers = new Dictionary<String, String>(StringComparer.OrdinalIgnoreCase);
 
-      Byte[] HttpData = data;
-
       int cur = 1; //Start line 1
       StringBuilder header = new StringBuilder();
       StringBuilder headerValue = new StringBuilder();
@@ -555,14 +552,14 @@ namespace DalmeNo
         for (int i = 0; i < dataLen; i++)
         {
           // Bytes are widened one by one to chars, so only single-byte text is read correctly.
-          ch = (char)HttpData[i]; // compare as letters, not numbers
+          ch = (char)data[i]; // compare as letters, not numbers
 
 
           // The body starts at the byte after the blank line's newline.
           if (isLastLine)
           {
             messageBody = new byte[dataLen - i];
-            Array.ConstrainedCopy(HttpData, i, messageBody, 0, messageBody.Length);
+            Array.ConstrainedCopy(data, i, messageBody, 0, messageBody.Length);
             break;
           }
 
@@ -590,10 +587,7 @@ namespace DalmeNo
                   //subsequent field-value to the first, each separated by a comma
                   if (!header_name.Equals("Content-Length"))
                   {
-                    StringBuilder HeaderValueBuilder = new StringBuilder();
-                    HeaderValueBuilder.AppendFormat("{0}{1}{2}", headers[header_name], HEADER_VALUE_INTERNAL_SEPARATOR, headerValue.ToString());
-
-                    headers[header_name] = HeaderValueBuilder.ToString();                    
+                    headers[header_name] = String.Format("{0}{1}{2}", headers[header_name], HEADER_VALUE_INTERNAL_SEPARATOR, headerValue.ToString());
                   }
                 }
                 else
@@ -610,7 +604,7 @@ namespace DalmeNo
             else
             {
               isLastLine = true;
-              rawHeaders = Encoding.ASCII.GetString(HttpData, 0, i + 1);
+              rawHeaders = Encoding.ASCII.GetString(data, 0, i + 1);
             }
 
             cur++;
@@ -655,7 +649,7 @@ namespace DalmeNo
       catch (Exception e)
       {
         Log.InfoFormat("ResourceCreator", "ERROR: unexpected error parsing data {0}, {1}, {2}",
-                       e.Message, e.StackTrace, HttpData);
+                       e.Message, e.StackTrace, data);
       }
 
       return false;

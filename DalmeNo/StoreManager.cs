@@ -350,14 +350,7 @@ namespace DalmeNo
             }
             else
             {
-                if (newVersion is VariantInfo)
-                {
-                    _loadedEntries.ModifyResource(newVersion);
-                }
-                else
-                {
-                    _loadedEntries.ModifyResource(newVersion);
-                }
+                _loadedEntries.ModifyResource(newVersion);
             }
         }
 
