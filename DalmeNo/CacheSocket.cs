@@ -189,7 +189,7 @@ namespace DalmeNo
                 EntityBase resource = _store.RetrieveResource(resourceKey, requestOptions.CacheHeaders);
                 if (resource == null)
                 {
-                    if (requestOptions.CacheHeaders.ContainsKey("Cache-Control") && requestOptions.CacheHeaders["Cache-Control"].ToLower().Contains("only-if-cached"))
+                    if (requestOptions.CacheHeaders.ContainsKey(CACHE_CONTROL_HEADER) && requestOptions.CacheHeaders[CACHE_CONTROL_HEADER].ToLower().Contains("only-if-cached"))
                     {
                         // only-if-cached with no stored copy is answered locally with 504. It is
                         // reported as served from cache so nothing reaches the server.
@@ -851,7 +851,7 @@ namespace DalmeNo
 
                     #region no caching
                     // A request carrying no-store prevents storing the response.
-                    if (reqOptions.CacheHeaders.ContainsKey("Cache-Control") && reqOptions.CacheHeaders["Cache-Control"].ToLower().Contains("no-store"))
+                    if (reqOptions.CacheHeaders.ContainsKey(CACHE_CONTROL_HEADER) && reqOptions.CacheHeaders[CACHE_CONTROL_HEADER].ToLower().Contains(CC_NO_STORE))
                         return null;
                     #endregion
 
@@ -861,7 +861,7 @@ namespace DalmeNo
                     // A response marked no-cache is not stored. Any existing entry is marked stale
                     // so the next hit revalidates it.
                     if ((resource.Headers.ContainsKey(PRAGMA_HEADER) && resource.Headers[PRAGMA_HEADER].Contains(PRAGMA_NO_CACHE)) ||
-                        (resource.Headers.ContainsKey(CACHE_CONTROL_HEADER) && resource.Headers[CACHE_CONTROL_HEADER].ToLower().Contains("no-cache")))
+                        (resource.Headers.ContainsKey(CACHE_CONTROL_HEADER) && resource.Headers[CACHE_CONTROL_HEADER].ToLower().Contains(CC_NO_CACHE)))
                     {
                         Log.DebugFormat(FUNCTIONAL_AREA, "Key: {0}. 'Pragma: no-cache' found or 'Cache-Control: no-cache'. Response is not cached", key);
 
@@ -965,8 +965,8 @@ namespace DalmeNo
                         #region processing the Cache-Control response header
                         // must-revalidate marks the entry stale at once, so every use goes through
                         // validation.
-                        if (resource.Headers.ContainsKey("Cache-Control") &&
-                            resource.Headers["Cache-Control"].ToLower().Contains("must-revalidate"))
+                        if (resource.Headers.ContainsKey(CACHE_CONTROL_HEADER) &&
+                            resource.Headers[CACHE_CONTROL_HEADER].ToLower().Contains("must-revalidate"))
                         {
                             resource.IsSetStale = true; //forced validation
                         }
@@ -1026,7 +1026,7 @@ namespace DalmeNo
                                 string cacheControl = stored.Headers[CACHE_CONTROL_HEADER].ToLower();
                                 // Stored copies marked no-cache or no-store are never served on
                                 // server failure.
-                                if (cacheControl.Contains("no-cache") || cacheControl.Contains("no-store"))
+                                if (cacheControl.Contains(CC_NO_CACHE) || cacheControl.Contains(CC_NO_STORE))
                                     return null;
 
                             }
@@ -1043,16 +1043,16 @@ namespace DalmeNo
                             #region update warning headers
                             //When this cachce is informed about a communication failure between the cache and OS,
                             //it does not invalidate existing cache entries.
-                            if (response.Headers.ContainsKey("Warning"))
+                            if (response.Headers.ContainsKey(WARN_HEADER))
                             {
                                 // Warning 111 is appended with the internal separator so existing
                                 // warnings are kept. FilterWarningsAfterValidation later splits on
                                 // the same separator.
-                                response.Headers["Warning"] = response.Headers["Warning"] + ResourceCreator.HEADER_VALUE_INTERNAL_SEPARATOR + "111";
+                                response.Headers[WARN_HEADER] = response.Headers[WARN_HEADER] + ResourceCreator.HEADER_VALUE_INTERNAL_SEPARATOR + "111";
                             }
                             else
                             {
-                                response.Headers.Add("Warning", "111");
+                                response.Headers.Add(WARN_HEADER, "111");
                             }
                             #endregion
 
