@@ -125,7 +125,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C1_configure_from_registry_creates_store_and_turns_on_logging()
+        public void Configure_from_registry_creates_store_and_turns_on_logging()
         {
             CacheSocket.CloseSocket();
             string root = _store + "-root", logs = _store + "-logs";
@@ -155,7 +155,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C1_configure_again_replaces_the_options_of_the_running_cache()
+        public void Configure_again_replaces_the_options_of_the_running_cache()
         {
             Store(Key, Get(), Fresh("hello"));
             Configure(_store, 2048, true, null);
@@ -170,7 +170,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C2_serves_a_fresh_entry_small_in_one_piece_large_in_8KB_pieces()
+        public void Serves_a_fresh_entry_small_in_one_piece_large_in_8KB_pieces()
         {
             Assert.Null(Store(Key, Get(), Fresh("hello")));
             string small = Served();
@@ -193,7 +193,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C3_stores_length_chunked_and_close_delimited_responses_fed_in_pieces()
+        public void Stores_length_chunked_and_close_delimited_responses_fed_in_pieces()
         {
             Store("http://example.test/length", Get(), Fresh("hello world"), 7);
             Assert.EndsWith("\r\n\r\nhello world", Served("http://example.test/length"));
@@ -233,7 +233,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C3_chunked_binary_body_comes_back_byte_for_byte()
+        public void Chunked_binary_body_comes_back_byte_for_byte()
         {
             byte[] body = { 0x1F, 0x8B, 0x08, 0x00, 0xFF, 0xFE, 0x41, 0xC3, 0xA9, 0x42 };
             byte[] response = Bytes.GetBytes("HTTP/1.1 200 OK\r\nDate: " + MessageInspector.HttpDateToString(DateTime.Now) +
@@ -244,7 +244,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C3_vary_keeps_one_variant_per_request_values()
+        public void Vary_keeps_one_variant_per_request_values()
         {
             Store(Key, Get("Accept-Encoding: gzip"), Fresh("gz", "Vary: Accept-Encoding"));
             Store(Key, Get("Accept-Encoding: identity"), Fresh("id", "Vary: Accept-Encoding"));
@@ -255,7 +255,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C3_stores_nothing_for_vary_star_no_cache_responses_or_no_store_requests()
+        public void Stores_nothing_for_vary_star_no_cache_responses_or_no_store_requests()
         {
             Store("http://example.test/star", Get(), Fresh("x", "Vary: *"));
             Store("http://example.test/nocache", Get(), Fresh("x", "Pragma: no-cache"));
@@ -265,7 +265,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C4_a_matching_validator_of_the_client_gets_a_304()
+        public void A_matching_validator_of_the_client_gets_a_304()
         {
             Store(Key, Get(), Fresh("hello", "Last-Modified: Sun, 06 Nov 1994 08:49:37 GMT"));
             string byTag = Served(Key, "If-None-Match: \"v1\"");
@@ -277,7 +277,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C5_a_stale_entry_is_revalidated_by_304_or_replaced_by_200()
+        public void A_stale_entry_is_revalidated_by_304_or_replaced_by_200()
         {
             Store(Key, Get(), Stale("old"));
             string request = Retrieve(Key, Get(), RetrieveResult.RequestForServer);
@@ -315,7 +315,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C6_request_rules_send_to_the_server_or_answer_from_the_cache()
+        public void Request_rules_send_to_the_server_or_answer_from_the_cache()
         {
             Store(Key, Get(), Fresh("hello"));
             Retrieve(Key, Get("Pragma: no-cache"), RetrieveResult.ResourceNotFound);
@@ -338,7 +338,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C7_a_server_failure_gives_the_stored_copy_with_warning_111()
+        public void A_server_failure_gives_the_stored_copy_with_warning_111()
         {
             Store(Key, Get(), Stale("kept"));
             string served = Read(Store(Key, Get(), Response("502 Bad Gateway", new byte[0], DateTime.Now)));
@@ -349,7 +349,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C8_past_the_size_limit_the_least_recently_fetched_entry_goes()
+        public void Past_the_size_limit_the_least_recently_fetched_entry_goes()
         {
             Configure(_store, 3, false, null);
             string body = new string('x', 1500);
@@ -380,7 +380,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C9_closing_saves_the_index_and_the_next_start_serves_it_and_sweeps_the_rest()
+        public void Closing_saves_the_index_and_the_next_start_serves_it_and_sweeps_the_rest()
         {
             Store(Key, Get(), Fresh("hello"));
             Store("http://example.test/v", Get("Accept-Encoding: gzip"), Fresh("gz", "Vary: Accept-Encoding"));
@@ -402,7 +402,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C10_only_a_read_only_cache_answers_inventory_and_it_stores_nothing()
+        public void Only_a_read_only_cache_answers_inventory_and_it_stores_nothing()
         {
             Store(Key, Get(), Fresh("hello"));
             Assert.Equal(0, Cache.ResourceCount);
@@ -420,7 +420,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C11_clear_cache_removes_every_entry_and_its_files()
+        public void Clear_cache_removes_every_entry_and_its_files()
         {
             Store(Key, Get(), Fresh("hello"));
             Store("http://example.test/v", Get("Accept-Encoding: gzip"), Fresh("gz", "Vary: Accept-Encoding"));
@@ -431,7 +431,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C12_end_process_drops_an_unfinished_response()
+        public void End_process_drops_an_unfinished_response()
         {
             byte[] response = Fresh("hello");
             byte[] first = response.Take(response.Length - 3).ToArray(), rest = response.Skip(response.Length - 3).ToArray();

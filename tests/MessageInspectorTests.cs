@@ -30,7 +30,7 @@ namespace DalmeNo.Tests
         [InlineData("Sunday, 06-Nov-1994 08:49:37 GMT")]
         [InlineData("Sunday, 06-Nov-94 08:49:37 GMT")]
         [InlineData("Sun Nov  6 08:49:37 1994")]
-        public void C13_parses_the_three_http_date_forms(string value)
+        public void Parses_the_three_http_date_forms(string value)
         {
             DateTime parsed;
             Assert.True(MessageInspector.ParseDateFromHttpHeader(value, out parsed));
@@ -42,14 +42,14 @@ namespace DalmeNo.Tests
         [InlineData("Sunday, 06-Nov-1994 08:49:37 CET")]
         [InlineData("Sun, 06 Nov 1994 08:49 GMT")]
         [InlineData("yesterday")]
-        public void C13_rejects_bad_http_dates(string value)
+        public void Rejects_bad_http_dates(string value)
         {
             DateTime parsed;
             Assert.False(MessageInspector.ParseDateFromHttpHeader(value, out parsed));
         }
 
         [Fact]
-        public void C13_formats_http_dates_in_gmt()
+        public void Formats_http_dates_in_gmt()
         {
             Assert.Equal("Sun, 06 Nov 1994 08:49:37 GMT", MessageInspector.HttpDateToString(Sunday.ToLocalTime()));
             Assert.Equal("Mon, 01 Jan 2001 00:00:05 GMT", MessageInspector.HttpDateToString(new DateTime(2001, 1, 1, 0, 0, 5, DateTimeKind.Utc)));
@@ -66,20 +66,20 @@ namespace DalmeNo.Tests
         [InlineData(200, true, "ETag: \"a\"", "Cache-Control: private=\"set-cookie\"")]
         [InlineData(200, false, "ETag: \"a\"", "Pragma: no-cache")]
         [InlineData(200, false, "Last-Modified: Sun, 06 Nov 1994 08:49:37 GMT", "Vary: *")]
-        public void C13_response_cacheability(int status, bool expected, params string[] headers)
+        public void Response_cacheability(int status, bool expected, params string[] headers)
         {
             Assert.Equal(expected, MessageInspector.IsResponseCacheble(status, Headers(headers), Get()));
         }
 
         [Fact]
-        public void C13_responses_to_other_methods_are_not_cacheable()
+        public void Responses_to_other_methods_are_not_cacheable()
         {
             RequestCachability options = MessageInspector.GetRequestCachability("OPTIONS", Headers("Host: example.test"), "example.test");
             Assert.False(MessageInspector.IsResponseCacheble(200, Headers("ETag: \"a\""), options));
         }
 
         [Fact]
-        public void C13_request_cachability_follows_the_method()
+        public void Request_cachability_follows_the_method()
         {
             RequestCachability get = MessageInspector.GetRequestCachability("get", Headers("if-none-match: \"a\""), "example.test");
             Assert.True(get.AllowStore);
@@ -95,7 +95,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C13_if_none_match_is_false_only_for_a_listed_tag()
+        public void If_none_match_is_false_only_for_a_listed_tag()
         {
             Assert.False(MessageInspector.IfNoneMatch("\"b\"", "\"a\", \"b\""));
             Assert.True(MessageInspector.IfNoneMatch("\"c\"", "\"a\", \"b\""));
@@ -103,7 +103,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C13_if_modified_since_is_false_only_for_the_same_instant()
+        public void If_modified_since_is_false_only_for_the_same_instant()
         {
             string date = "Sun, 06 Nov 1994 08:49:37 GMT";
             Assert.False(MessageInspector.IfModifiedSince(date, date));
@@ -113,7 +113,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C13_vary_headers_match_as_sets_of_the_request_values()
+        public void Vary_headers_match_as_sets_of_the_request_values()
         {
             Dictionary<string, string> vary = Headers("Accept-Encoding: gzip, deflate");
             Assert.True(MessageInspector.AreVaryHeadersMatching(Headers("accept-encoding: deflate,gzip"), vary));
@@ -126,7 +126,7 @@ namespace DalmeNo.Tests
     public class CacheLogTests
     {
         [Fact]
-        public void C14_logger_keeps_five_history_files_and_filters_by_level()
+        public void Logger_keeps_five_history_files_and_filters_by_level()
         {
             string folder = Path.Combine(Path.GetTempPath(), "cachelog-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -151,7 +151,7 @@ namespace DalmeNo.Tests
         }
 
         [Fact]
-        public void C14_verbose_logs_all_that_debug_does()
+        public void Verbose_logs_all_that_debug_does()
         {
             string folder = Path.Combine(Path.GetTempPath(), "cachelog-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);

@@ -38,7 +38,7 @@ public class WpadTests
     }
 
     [Fact]
-    public void W1_wrapper_serves_wpad_for_the_proxy_port_and_logs_to_its_folder()
+    public void Wrapper_serves_wpad_for_the_proxy_port_and_logs_to_its_folder()
     {
         string wmPath = NewFolder();
         string logFolder = NewFolder();
@@ -58,7 +58,7 @@ public class WpadTests
     }
 
     [Fact]
-    public void W2_sponsor_renews_by_five_seconds_until_stopped()
+    public void Sponsor_renews_by_five_seconds_until_stopped()
     {
         WPADSponsor sponsor = new WPADSponsor();
         Assert.Equal(TimeSpan.FromSeconds(5), sponsor.Renewal(null));
@@ -74,7 +74,7 @@ public class WpadTests
     }
 
     [Fact]
-    public void W3_log_writes_info_and_data_only_while_enabled_then_closes()
+    public void Log_writes_info_and_data_only_while_enabled_then_closes()
     {
         string folder = NewFolder();
         Log.InitializeLoggingPath(folder);
